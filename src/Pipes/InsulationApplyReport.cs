@@ -1,0 +1,16 @@
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
+
+namespace VK_Core.Pipes
+{
+    /// <summary>
+    /// Counts of insulation items created, deleted and skipped in one apply pass.
+    /// </summary>
+    public struct InsulationApplyReport
+    {
+        public int Created;
+        public int Deleted;
+        public int Skipped;
+    }
+}
