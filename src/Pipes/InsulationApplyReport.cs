@@ -1,6 +1,4 @@
-using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Mechanical;
 
 namespace VK_Core.Pipes
 {
