@@ -68,6 +68,7 @@ namespace VK_Core.Wells
             // bestSup starts at 99 so that any n wins the first comparison.
             SewerWellResult best = null; int bestWork = 0, bestSup = 99;
             SewerWellResult fallback = null; int fallbackDelta = int.MaxValue;
+            Dictionary<string, int> fallbackCombo = null;
             for (int n = 1; n <= 4; n++)
             {
                 foreach (var combo in neckCombos)
@@ -91,6 +92,7 @@ namespace VK_Core.Wells
                             {
                                 fallback = new SewerWellResult { K1 = k1, K2 = k2, SupCnt = n };
                                 fallbackDelta = delta;
+                                fallbackCombo = combo;
                             }
                             if (delta > 40) continue;
                             // A single КС7.9 neck is allowed only when the working part is at
@@ -118,12 +120,11 @@ namespace VK_Core.Wells
                     }
                 }
             }
-            // The fallback does not record its neck combo, so the first combo is always used here.
-            // Its computed height can then differ from the height that was scored.
+            // The fallback rebuilds the closest set with its own neck combo.
             if (best == null && fallback != null)
             {
                 int k1 = fallback.K1, k2 = fallback.K2, n = fallback.SupCnt;
-                var firstCombo = neckCombos[0];
+                var firstCombo = fallbackCombo;
                 int firstComboH = 0;
                 foreach (var kv in firstCombo)
                 {

@@ -148,8 +148,8 @@ namespace VK_Core.Wells
 
         /// <summary>
         /// Searches 1 to 4 supports, each neck combo, and 0 to 6 of each work ring. When no
-        /// candidate fits within TOL, it falls back to the nearest height with the first neck
-        /// combo. It returns a result with Error set only for an unsupported diameter.
+        /// candidate fits within TOL, it falls back to the nearest set, neck combo included. It
+        /// returns a result with Error set only for an unsupported diameter.
         /// </summary>
         public static WellResult SolveOne(int dn, int h_total, int? mhDiaOpt, string lidText, bool neck1000)
         {
@@ -201,6 +201,7 @@ namespace VK_Core.Wells
             int bestW = 0, bestS = 99;
             WellResult nearest = null;
             int nearestDiff = int.MaxValue;
+            Dictionary<string, int> nearestCombo = null;
 
             for (int supCnt = 1; supCnt <= 4; supCnt++)
             {
@@ -226,13 +227,14 @@ namespace VK_Core.Wells
                             int assembled = work + neckH + supCnt * supportH + ppH + lidH;
                             int diff = Math.Abs(assembled - h_total);
                             // Tracks the closest height regardless of TOL. On a tie it keeps fewer
-                            // rings. Only K1, K2 and SupCnt are stored, because the fallback
-                            // rebuilds everything else.
+                            // rings. K1, K2, SupCnt and the neck combo are kept, and the fallback
+                            // rebuilds everything else from them.
                             if (diff < nearestDiff || (diff == nearestDiff &&
                                 (nearest != null ? nearest.K1 + nearest.K2 : 99) > k1 + k2))
                             {
                                 nearest = new WellResult { K1 = k1, K2 = k2, SupCnt = supCnt };
                                 nearestDiff = diff;
+                                nearestCombo = combo;
                             }
                             if (diff > TOL)
                                 continue;
@@ -286,15 +288,14 @@ namespace VK_Core.Wells
                 }
             }
 
-            // Fallback when no candidate came within TOL. It uses the nearest ring counts but
-            // always takes neckCombos[0], so its neck height can differ from the one that was
-            // measured. Delta below reports the real gap.
+            // Fallback when no candidate came within TOL: the nearest set is rebuilt. Delta below
+            // reports the gap.
             if (best == null && nearest != null)
             {
                 int k1 = nearest.K1;
                 int k2 = nearest.K2;
                 int supCnt = nearest.SupCnt;
-                var combo = neckCombos[0];
+                var combo = nearestCombo;
                 int neckH = 0;
                 foreach (var kv in combo)
                 {
