@@ -52,7 +52,7 @@ namespace VK_Core.Pipes
                         // Elements with neither curve nor point location still count as moved.
                         moved++;
                     }
-                    catch { }
+                    catch { tx.RollBack(); throw; }
                 }
                 RestorePins(doc, saved);
                 tx.Commit();

@@ -229,6 +229,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _document;
         private bool _open;
+        private List<(Element Element, bool Pinned, Location Location, object State)> _saved;
 
         public Transaction(Document document, string name) { _document = document; }
 
@@ -236,6 +237,20 @@ namespace Autodesk.Revit.DB
         {
             if (_document.IsModifiable) throw new InvalidOperationException("A transaction is already open.");
             _document.IsModifiable = _open = true;
+            _saved = _document.Elements.Select(e => (e, e.Pinned, e.Location, e.Location?.State)).ToList();
+        }
+
+        /// <summary>Puts back the pins and locations that the elements had at Start, and closes.</summary>
+        public void RollBack()
+        {
+            if (!_open) throw new InvalidOperationException("The transaction has not been started.");
+            foreach (var s in _saved)
+            {
+                s.Element.Pinned = s.Pinned;
+                s.Element.Location = s.Location;
+                if (s.Location != null) s.Location.State = s.State;
+            }
+            _document.IsModifiable = _open = false;
         }
 
         public void Commit()
@@ -244,9 +259,10 @@ namespace Autodesk.Revit.DB
             _document.IsModifiable = _open = false;
         }
 
+        /// <summary>A transaction left open is rolled back.</summary>
         public void Dispose()
         {
-            if (_open) _document.IsModifiable = _open = false;
+            if (_open) RollBack();
         }
     }
 }

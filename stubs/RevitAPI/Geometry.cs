@@ -51,7 +51,8 @@ namespace Autodesk.Revit.DB
         public XYZ GetEndPoint(int index) => index == 0 ? _start : index == 1 ? _end
             : throw new ArgumentOutOfRangeException(nameof(index));
 
-        public Curve CreateTransformed(Transform transform)
+        /// <summary>Virtual so that a test can stand for a curve that cannot be moved.</summary>
+        public virtual Curve CreateTransformed(Transform transform)
             => Line.CreateBound(transform.OfPoint(_start), transform.OfPoint(_end));
     }
 
@@ -67,6 +68,9 @@ namespace Autodesk.Revit.DB
     public abstract class Location
     {
         internal Element Owner;
+
+        /// <summary>Where the location is, kept so that a rolled-back transaction can put it back.</summary>
+        internal abstract object State { get; set; }
 
         /// <summary>A pinned element cannot be moved.</summary>
         protected void CheckNotPinned()
@@ -86,6 +90,8 @@ namespace Autodesk.Revit.DB
             get => _curve;
             set { CheckNotPinned(); _curve = value; }
         }
+
+        internal override object State { get => _curve; set => _curve = (Curve)value; }
     }
 
     public class LocationPoint : Location
@@ -93,6 +99,8 @@ namespace Autodesk.Revit.DB
         public LocationPoint(XYZ point) { Point = point; }
 
         public XYZ Point { get; private set; }
+
+        internal override object State { get => Point; set => Point = (XYZ)value; }
 
         public bool Move(XYZ translation)
         {

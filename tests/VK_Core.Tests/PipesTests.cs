@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
@@ -33,6 +34,23 @@ namespace VK_Core.Tests
             Assert.Equal(5, Model.End(loose, 0).Y);
             Assert.True(elbow.Pinned);
             Assert.False(doc.IsModifiable);
+
+            // When one element of the chain cannot be moved, the caller gets the error and the
+            // chain is left as it was.
+            next.Location = new LocationCurve(new UnmovableCurve(new XYZ(6, 0, 0), new XYZ(6, 6, 0)));
+            var lower = new Pipe(doc, null, new XYZ(0, -1, 0), new XYZ(10, -1, 0));
+            Assert.Throws<InvalidOperationException>(() => AlignService.AlignChainPerpXY(doc, target, lower, 0.01));
+            Assert.Equal(0, Model.End(target, 0).Y, 9);
+            Assert.Equal(0, Model.At(elbow).Y, 9);
+            Assert.True(elbow.Pinned);
+            Assert.False(doc.IsModifiable);
+        }
+
+        private class UnmovableCurve : Curve
+        {
+            public UnmovableCurve(XYZ start, XYZ end) : base(start, end) { }
+
+            public override Curve CreateTransformed(Transform transform) => throw new InvalidOperationException();
         }
 
         [Fact]
