@@ -49,7 +49,7 @@ namespace VK_Core.Wells
             }
             support = neck1000 ? WaterWellSolver.PO.Item1 : WaterWellSolver.KO.Item1;
             int supportH = neck1000 ? WaterWellSolver.PO.Item2 : WaterWellSolver.KO.Item2;
-            var KS_ONE = neck1000
+            var neckOptions = neck1000
                 ? new List<Tuple<string,int>> { Tuple.Create("КС10.3",300), Tuple.Create("КС10.9",900) }
                 : new List<Tuple<string,int>> { Tuple.Create("КС7.3",300), Tuple.Create("КС7.9",900) };
             var neckCombos = neck1000
@@ -76,7 +76,7 @@ namespace VK_Core.Wells
                     int comboH = 0;
                     foreach (var kv in combo)
                     {
-                        var found = KS_ONE.FirstOrDefault(k => k.Item1 == kv.Key);
+                        var found = neckOptions.FirstOrDefault(k => k.Item1 == kv.Key);
                         comboH += (found != null ? found.Item2 : 0) * kv.Value;
                     }
                     for (int k1 = 6; k1 >= 0; k1--)
@@ -94,7 +94,7 @@ namespace VK_Core.Wells
                                 fallbackDelta = delta;
                                 fallbackCombo = combo;
                             }
-                            if (delta > 40) continue;
+                            if (delta > WaterWellSolver.TOL) continue;
                             // A single КС7.9 neck is allowed only when the working part is at
                             // least 1800 mm.
                             if (workH < 1800 && combo.Count == 1 && combo.ContainsKey("КС7.9")) continue;
@@ -124,20 +124,19 @@ namespace VK_Core.Wells
             if (best == null && fallback != null)
             {
                 int k1 = fallback.K1, k2 = fallback.K2, n = fallback.SupCnt;
-                var firstCombo = fallbackCombo;
-                int firstComboH = 0;
-                foreach (var kv in firstCombo)
+                int comboH = 0;
+                foreach (var kv in fallbackCombo)
                 {
-                    var found = KS_ONE.FirstOrDefault(k => k.Item1 == kv.Key);
-                    firstComboH += (found != null ? found.Item2 : 0) * kv.Value;
+                    var found = neckOptions.FirstOrDefault(k => k.Item1 == kv.Key);
+                    comboH += (found != null ? found.Item2 : 0) * kv.Value;
                 }
                 int workH = k1 * c.KS_WORK[0].Item2 + k2 * c.KS_WORK[1].Item2;
                 var e = new Dictionary<string, int> { { pn, 1 }, { pp, 1 }, { support, n }, { lid, 1 } };
-                foreach (var kv in firstCombo) e[kv.Key] = kv.Value;
+                foreach (var kv in fallbackCombo) e[kv.Key] = kv.Value;
                 if (k1 > 0) e[c.KS_WORK[0].Item1] = k1;
                 if (k2 > 0) e[c.KS_WORK[1].Item1] = k2;
                 best = new SewerWellResult { MhDia = mhDia, Dn = dn, HTotal = h_total, HBench = bench, WorkH = workH,
-                    NeckRingsH = firstComboH, SupCnt = n, PP_h = ppH, LID_h = lidH, SupportName = support,
+                    NeckRingsH = comboH, SupCnt = n, PP_h = ppH, LID_h = lidH, SupportName = support,
                     PP_name = pp, Elems = e, Neck1000 = neck1000, K1 = k1, K2 = k2 };
             }
             if (best == null) return new SewerWellResult { Error = "Не удалось подобрать состав." };
