@@ -39,10 +39,10 @@ namespace VK_Core.Pipes
 
             // уже имеющиеся изоляции: хост-id → id изоляций
             var existing = new Dictionary<long, List<ElementId>>();
-            var isolations = new FilteredElementCollector(doc)
+            var insulations = new FilteredElementCollector(doc)
                 .OfClass(typeof(PipeInsulation))
                 .ToElements();
-            foreach (var ins in isolations)
+            foreach (var ins in insulations)
             {
                 try
                 {
@@ -77,7 +77,7 @@ namespace VK_Core.Pipes
                         double? thk = thicknessInternal > 0
                             ? UnitUtils.ConvertFromInternalUnits(thicknessInternal, UnitTypeId.Millimeters)
                             : (double?)null;
-                        var newId = VK_Core.Compat.RevitCompat.PipeInsulationCreate(doc, pipe.Id, insulationTypeId, thk);
+                        var newId = RevitCompat.PipeInsulationCreate(doc, pipe.Id, insulationTypeId, thk);
                         if (newId != null && newId != ElementId.InvalidElementId)
                             rep.Created++;
                         else

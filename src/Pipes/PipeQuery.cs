@@ -19,18 +19,17 @@ namespace VK_Core.Pipes
             // look-alike letters are not mapped.
             bool Match(string s) => targets.Any(t => !string.IsNullOrEmpty(t) && Norm(s).Contains(t));
 
-            var coll = new FilteredElementCollector(doc)
+            return new FilteredElementCollector(doc)
                 .OfClass(typeof(Autodesk.Revit.DB.Plumbing.Pipe))
                 .WhereElementIsNotElementType()
                 .Cast<Autodesk.Revit.DB.Plumbing.Pipe>()
                 .Where(p => {
                     string s = "";
-                    try { s = ((MEPCurve)p).MEPSystem?.Name ?? ""; } catch { }
+                    try { s = p.MEPSystem?.Name ?? ""; } catch { }
                     return Match(s);
                 })
                 .Cast<Element>()
                 .ToList();
-            return coll;
         }
         private static string Norm(string s) => string.IsNullOrEmpty(s) ? "" : s.ToUpperInvariant().Replace(" ", "").Replace("-", "").Replace("_", "");
     }

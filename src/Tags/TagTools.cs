@@ -25,7 +25,7 @@ namespace VK_Core.Tags
                 // wrapping it.
                 if (raw is long lv) return checked((int)lv);
                 if (raw is int iv) return iv;
-                if (raw is System.IConvertible ic) return ic.ToInt32(null);
+                if (raw is IConvertible ic) return ic.ToInt32(null);
             }
             // старое API (2024)
             var pi = typeof(ElementId).GetProperty("IntegerValue",
@@ -34,7 +34,7 @@ namespace VK_Core.Tags
             {
                 object raw = pi.GetValue(id, null);
                 if (raw is int iv) return iv;
-                if (raw is System.IConvertible ic) return ic.ToInt32(null);
+                if (raw is IConvertible ic) return ic.ToInt32(null);
             }
             // последний суррогат: ToString
             if (int.TryParse(id.ToString(), out int fb)) return fb;
@@ -63,7 +63,7 @@ namespace VK_Core.Tags
 
         public static string SysName(Pipe p)
         {
-            try { return ((MEPCurve)p).MEPSystem?.Name ?? ""; } catch { return ""; }
+            try { return p.MEPSystem?.Name ?? ""; } catch { return ""; }
         }
 
         private static double DistMmXY(Pipe a, Pipe b)
@@ -131,7 +131,7 @@ namespace VK_Core.Tags
                 "GetTaggedLocalElementIds", BindingFlags.Instance | BindingFlags.Public);
             if (get != null)
             {
-                var ids = get.Invoke(tag, null) as System.Collections.Generic.IList<ElementId>;
+                var ids = get.Invoke(tag, null) as IList<ElementId>;
                 if (ids != null && ids.Count > 0) return ids[0];
             }
             return null;
@@ -139,7 +139,6 @@ namespace VK_Core.Tags
 
         public static void DeleteTagsForPipes(Document doc, View view, List<Pipe> pipes)
         {
-            // HashSet<int>, IdValue вместо IntegerValue
             var pipeIdSet = new HashSet<int>(pipes.Select(p => IdValue(p.Id)));
             var toDelete  = new List<ElementId>();
             var existingTags = new FilteredElementCollector(doc, view.Id)
