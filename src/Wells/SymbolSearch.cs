@@ -69,9 +69,8 @@ namespace VK_Core.Wells
 
         /// <summary>
         /// Makes names compare equally despite case, spaces, underscores, dashes and a decimal
-        /// comma. For example, "КС 10-6" becomes "кс106", the same as "КС10.6" turned into
-        /// "кс10.6"? No: the dot stays, so "КС10.6" becomes "кс10.6", and that does not equal
-        /// "кс106".
+        /// comma. For example, "КС 10-6" becomes "кс106", but the dot stays, so "КС10.6" becomes
+        /// "кс10.6", and that does not equal "кс106".
         /// </summary>
         static string Norm(string s)
         {
@@ -143,15 +142,11 @@ namespace VK_Core.Wells
             if (valueProp != null)
             {
                 object val = valueProp.GetValue(id, null);
-                if (val is long)
-                {
-                    long asLong = (long)val;
+                if (val is long asLong)
                     return checked((int)asLong);
-                }
-                if (val is int)
-                    return (int)val;
-                IConvertible conv = val as IConvertible;
-                if (conv != null)
+                if (val is int asInt)
+                    return asInt;
+                if (val is IConvertible conv)
                     return conv.ToInt32(null);
             }
 
@@ -159,15 +154,13 @@ namespace VK_Core.Wells
             if (intProp != null)
             {
                 object val = intProp.GetValue(id, null);
-                if (val is int)
-                    return (int)val;
-                IConvertible conv = val as IConvertible;
-                if (conv != null)
+                if (val is int asInt)
+                    return asInt;
+                if (val is IConvertible conv)
                     return conv.ToInt32(null);
             }
 
-            int parsed;
-            if (int.TryParse(id.ToString(), out parsed))
+            if (int.TryParse(id.ToString(), out int parsed))
                 return parsed;
             // A last resort only. A hash code need not equal the id, so a category comparison can
             // fail here.
@@ -257,7 +250,7 @@ namespace VK_Core.Wells
             using (Transaction t = new Transaction(doc, "Активировать типы колодца"))
             {
                 t.Start();
-                    foreach (string nm in names.Distinct())
+                foreach (string nm in names.Distinct())
                 {
                     FamilySymbol fs = FindSymbolLike(doc, nm);
                     if (fs == null)
