@@ -340,13 +340,10 @@ namespace VK_Core.Wells
             // = 300 + 70 + 150 + 100 = 620 mm.
             best.NeckFull = best.NeckRingsH + best.SupCnt * (best.Neck1000 ? PO.Item2 : KO.Item2)
                 + best.PP_h + ELEMENT_H_MM["Люк"];
-            {
-                int assembled = best.WorkH + best.NeckRingsH + best.SupCnt * (best.Neck1000 ? PO.Item2 : KO.Item2)
-                    + best.PP_h + best.LID_h;
-                best.Assembled = assembled;
-                // A positive Delta means the assembly is taller than the required depth.
-                best.Delta = assembled - best.HTotal;
-            }
+            best.Assembled = best.WorkH + best.NeckRingsH + best.SupCnt * (best.Neck1000 ? PO.Item2 : KO.Item2)
+                + best.PP_h + best.LID_h;
+            // A positive Delta means the assembly is taller than the required depth.
+            best.Delta = best.Assembled - best.HTotal;
             return best;
         }
     }
