@@ -70,27 +70,27 @@ namespace VK_Core.Wells
         public static List<Row> Collect(Document doc)
         {
             var rows = new Dictionary<string,Row>(StringComparer.OrdinalIgnoreCase);
-            var fis  = new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements();
-            foreach (var fi in fis)
+            var elems = new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements();
+            foreach (var el in elems)
             {
-                var no = GetFirstString(fi, P_WellNo);
+                var no = GetFirstString(el, P_WellNo);
                 if (string.IsNullOrWhiteSpace(no)) continue;
-                var jbi = GetFirstString(fi, P_JbiCode);
+                var jbi = GetFirstString(el, P_JbiCode);
                 // Falls back to a code parsed from the instance, type or family name when no code
                 // parameter is set.
-                if (string.IsNullOrWhiteSpace(jbi)) jbi = CodeFromNames(fi);
+                if (string.IsNullOrWhiteSpace(jbi)) jbi = CodeFromNames(el);
                 Row r;
                 if (!rows.TryGetValue(no, out r)) { r = new Row { WellNo = no }; rows.Add(no, r); }
-                if (r.WellMarkByCond==null) r.WellMarkByCond = GetFirstString(fi, P_WellMarkByCond);
-                if (r.WellMark==null)       r.WellMark       = GetFirstString(fi, P_WellMark);
+                if (r.WellMarkByCond==null) r.WellMarkByCond = GetFirstString(el, P_WellMarkByCond);
+                if (r.WellMark==null)       r.WellMark       = GetFirstString(el, P_WellMark);
                 // These reads happen before the code check below, so elements with no code, such
                 // as the well body itself, still fill in depths and volume.
-                if (r.HtotalMM==null) r.HtotalMM = GetFirstIntMM(fi, P_Htotal);
-                if (r.Dmm==null)      r.Dmm      = GetFirstIntMM(fi, P_Dmm);
-                if (r.HtrayMM==null)  r.HtrayMM  = GetFirstIntMM(fi, P_Htray);
-                if (r.HworkMM==null)  r.HworkMM  = GetFirstIntMM(fi, P_Hwork);
-                if (r.HneckMM==null)  r.HneckMM  = GetFirstIntMM(fi, P_Hneck);
-                if (r.VconcreteM3==null) r.VconcreteM3 = GetFirstVolumeM3(fi, P_Vconcrete);
+                if (r.HtotalMM==null) r.HtotalMM = GetFirstIntMM(el, P_Htotal);
+                if (r.Dmm==null)      r.Dmm      = GetFirstIntMM(el, P_Dmm);
+                if (r.HtrayMM==null)  r.HtrayMM  = GetFirstIntMM(el, P_Htray);
+                if (r.HworkMM==null)  r.HworkMM  = GetFirstIntMM(el, P_Hwork);
+                if (r.HneckMM==null)  r.HneckMM  = GetFirstIntMM(el, P_Hneck);
+                if (r.VconcreteM3==null) r.VconcreteM3 = GetFirstVolumeM3(el, P_Vconcrete);
                 if (string.IsNullOrWhiteSpace(jbi)) continue;
                 var nc = NormalizeCode(jbi);
                 // Lid, ladder and waterproofing are stored by the raw code and overwritten by
