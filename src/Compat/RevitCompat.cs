@@ -79,7 +79,7 @@ namespace VK_Core.Compat
             if (staticCreate != null)
             {
                 // Passes the Level or its id depending on the type the matched method declares.
-                object lvl = staticCreate.GetParameters()[3].ParameterType == typeof(Level) ? (object)level : level.Id;
+                object lvl = staticCreate.GetParameters()[3].ParameterType == typeof(Level) ? level : level.Id;
                 if (staticCreate.Invoke(null, new object[] { doc, fs.Id, p, lvl, st }) is FamilyInstance si) return si;
             }
 

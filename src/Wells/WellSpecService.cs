@@ -159,7 +159,7 @@ namespace VK_Core.Wells
                     {
                         double v;
                         if (double.TryParse(s.Replace(',', '.'),
-                            System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v))
+                            NumberStyles.Any, CultureInfo.InvariantCulture, out v))
                             return v;
                     }
                 }
